@@ -481,7 +481,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
         LogUtils.LogDetailInfo(string.Format("[DebugPufferCallback] {0} OnInitReturn isSuccess {1} errorCode {2}",
             this.resourceFolderName, isSuccess, errorCode));
 
-        Singleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
+        QSSingleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
         {
             LogUtils.LogNormalEvent(string.Format("{0} OnInitReturn result {1} errorCode {2}", this.resourceFolderName, isSuccess, errorCode));
 
@@ -494,7 +494,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
     {
         LogUtils.LogDetailInfo(string.Format("[DebugPufferCallback] {0} OnInitProgress stage {1} nowSize {2} totalSize {3}", this.resourceFolderName, stage, nowSize, totalSize));
 
-        Singleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
+        QSSingleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
         {
             string stageStr = string.Empty;
 
@@ -533,7 +533,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
     {
         LogUtils.LogDetailInfo(string.Format("[DebugPufferCallback] {0} OnRestoreProgress stage {1} nowSize {2} totalSize {3}", this.resourceFolderName, stage, nowSize, totalSize));
 
-        Singleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
+        QSSingleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
         {
             string stageStr = string.Empty;
 
@@ -555,7 +555,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
     public void OnDownloadBatchReturn(UInt64 batchTaskId, UInt32 fileid, bool isSuccess, UInt32 errorCode, PufferBatchDownloadType batchType, string strRet)
     {
         LogUtils.LogDetailInfo(string.Format("[DebugPufferCallback] {0} OnDownloadBatchReturn batchTaskId {1} fileid {2} isSuccess {3} errorCode {4} batchType {5} strRet {6}", this.resourceFolderName, batchTaskId, fileid, isSuccess, errorCode, batchType, strRet));
-        Singleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(
+        QSSingleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(
             () =>
             {
                 LogUtils.LogNormalEvent(
@@ -633,7 +633,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
             this.needKillGameProcess = true;
         }
 
-        Singleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
+        QSSingleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
         {
             UpdateGlobalVariables.amount = totalSize != 0 ? (float)nowSize / totalSize : 0;
 
@@ -646,13 +646,12 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
             // Any id not in restoreBatches, including unknown ones, is labelled as a download.
             string actionStr = this.restoreBatches.ContainsKey(batchTaskId) ? "복구" : "다운로드";
 
-            // nowSize uses float division but totalSize uses integer division, so the total is
-            // truncated. For example, 5,000,000 bytes shows as "4.77MB/4MB".
-            UpdateGlobalVariables.text = string.Format("{0} {1} 중입니다. [{2:F2}MB/{3}MB]({4}%) {5}",
+            // Both sizes are shown in MB with two decimals: 5,000,000 bytes shows as "4.77MB".
+            UpdateGlobalVariables.text = string.Format("{0} {1} 중입니다. [{2:F2}MB/{3:F2}MB]({4}%) {5}",
                 actionStr,
                 this.resourceDisplayName,
                 nowSize / 1024.0f / 1024.0f,
-                totalSize / 1024 / 1024,
+                totalSize / 1024.0f / 1024.0f,
                 Mathf.Round(UpdateGlobalVariables.amount * 100.0f),
                 speedStr);
         });
@@ -665,7 +664,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
     public void OnPufferFileListItem(string fileName, PufferFileListStatus st)
     {
         LogUtils.LogDetailInfo(string.Format("[DebugPufferCallback] {0} OnPufferFileListItem fileName {1} st {2}", this.resourceFolderName, fileName, st));
-        Singleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
+        QSSingleton<GcloudCallbacksQueueManager>.Instance.AddCallbackToQueue(() =>
         {
             switch (st)
             {
@@ -702,16 +701,16 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
     }
 
     /// <summary>
-    /// Fields are not zero-padded, so 3725 seconds gives "1:2:5". Whole days are dropped: 90000
-    /// seconds gives "1:0:0".
+    /// Fields are not zero-padded, so 3725 seconds gives "1:2:5". Hours are the total hours: 90000
+    /// seconds gives "25:0:0".
     /// </summary>
     public string GetNeedTimeStr(int totalTime)
     {
         TimeSpan ts = new TimeSpan(0, 0, totalTime);
         string strTimer = string.Empty;
-        if (ts.Hours > 0)
+        if (ts.TotalHours >= 1)
         {
-            strTimer = string.Format("{0}:{1}:{2}", ts.Hours, ts.Minutes, ts.Seconds);
+            strTimer = string.Format("{0}:{1}:{2}", (int)ts.TotalHours, ts.Minutes, ts.Seconds);
         }
         else if (ts.Minutes > 0)
         {
