@@ -740,19 +740,14 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
         {
             StringBuilder sb = new StringBuilder();
             string[] files = Directory.GetFiles(assetBundlesDir, "*.*", SearchOption.AllDirectories);
-            HashSet<string> mfreachedAssetBundleSet = new HashSet<string>();
             for (int i = 0; i < files.Length; i++)
             {
                 // Replace removes every occurrence of the folder path, not just a leading one.
                 string f = files[i].Replace("\\", "/").Replace(assetBundlesDir, string.Empty);
                 sb.Append(f + ";");
-                mfreachedAssetBundleSet.Add(f);
             }
 
-            FileStream fs = File.Create(strOutFile);
-            fs.Close();
-            string lastVersionCodeStr = sb.ToString();
-            File.WriteAllText(strOutFile, lastVersionCodeStr);
+            File.WriteAllText(strOutFile, sb.ToString());
         }
     }
     #endregion
