@@ -134,9 +134,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
 
         // The other methods use pufferMgr without a null check, so callers must stop when this
         // returns false.
-        bool result = pufferMgr != null;
-
-        return result;
+        return pufferMgr != null;
     }
 
     private const int InitResMaxRetryCount = 3;
@@ -547,7 +545,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
 
             // The same guard against a total of 0; here the percentage is rounded with Mathf.Round
             // instead of the F0 format.
-            UpdateGlobalVariables.amount = totalSize != 0 ? (float)nowSize / (float)totalSize : 0;
+            UpdateGlobalVariables.amount = totalSize != 0 ? (float)nowSize / totalSize : 0;
             UpdateGlobalVariables.text = string.Format("{0} {1} ({2}%) 스캔 중입니다.", this.resourceDisplayName, stageStr, Mathf.Round(UpdateGlobalVariables.amount * 100.0f));
         });
     }
