@@ -468,7 +468,7 @@ public class PufferRestoreMgr : MonoBehaviour, IPufferCallBack
     }
     #endregion
 
-    #region PuffeerCallBack
+    #region PufferCallBack
 
     /// <summary>
     /// Only the debug log runs inside the callback; state changes are queued. Setting initState is
